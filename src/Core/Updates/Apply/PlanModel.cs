@@ -578,3 +578,65 @@ public sealed class UpdateResult
         return true;
     }
 }
+
+/// <summary>Full is the default, so an unset kind reads as Full.</summary>
+public enum PackKind
+{
+    Full,
+    Delta
+}
+
+public enum PlanStepKind
+{
+    Replace,
+    Delete
+}
+
+/// <summary>One edit of the installation. Source is relative to the pack, empty for a delete.</summary>
+public sealed class PlanStep
+{
+    public PlanStep(PlanStepKind kind, string path, string source)
+    {
+        Kind = kind;
+        Path = path;
+        Source = source;
+    }
+
+    public PlanStepKind Kind { get; }
+
+    public string Path { get; }
+
+    public string Source { get; }
+}
+
+/// <summary>The edits in order and the paths left as they are, or the code and detail of a failure.</summary>
+public sealed class UpdatePlan
+{
+    private UpdatePlan(string error, string detail, IReadOnlyList<PlanStep> steps, IReadOnlyList<string> unchanged)
+    {
+        Error = error;
+        Detail = detail;
+        Steps = steps;
+        Unchanged = unchanged;
+    }
+
+    public bool IsFailed => Error.Length > 0;
+
+    public string Error { get; }
+
+    public string Detail { get; }
+
+    public IReadOnlyList<PlanStep> Steps { get; }
+
+    public IReadOnlyList<string> Unchanged { get; }
+
+    public static UpdatePlan Failed(string error, string detail)
+    {
+        return new UpdatePlan(error, detail, Array.Empty<PlanStep>(), Array.Empty<string>());
+    }
+
+    public static UpdatePlan Of(IReadOnlyList<PlanStep> steps, IReadOnlyList<string> unchanged)
+    {
+        return new UpdatePlan(string.Empty, string.Empty, steps, unchanged);
+    }
+}

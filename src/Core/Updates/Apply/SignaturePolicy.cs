@@ -41,3 +41,10 @@ public static class SignaturePolicy
         return true;
     }
 }
+
+public enum SignatureState
+{
+    Valid,
+    NotSigned,
+    Invalid
+}
