@@ -14,6 +14,7 @@ using ZenriRio.Core.Updates.Apply;
 /// <summary>
 /// Reports the outcome of an install to the telemetry service. Best effort:
 /// any failure returns 0, otherwise the HTTP status code is returned.
+/// UPDATER_TELEMETRY_URL, when set, replaces the built-in address.
 /// </summary>
 internal static class InstallResult
 {
@@ -60,7 +61,7 @@ internal static class InstallResult
             client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "zenriRioGolfSimulator/" + version + " (Windows)");
             // The same two-second limit applies to both the client and the token.
             using var cts = new CancellationTokenSource(Timeout);
-            using var response = client.PostAsync(Url, content, cts.Token).GetAwaiter().GetResult();
+            using var response = client.PostAsync(Environment.GetEnvironmentVariable("UPDATER_TELEMETRY_URL") ?? Url, content, cts.Token).GetAwaiter().GetResult();
             // Error statuses are returned as numbers. Only exceptions give 0.
             return (int)response.StatusCode;
         }
