@@ -113,11 +113,7 @@ public static class LineText
         }
         var temp = path + ".tmp";
         File.WriteAllText(temp, text, Utf8);
-        if (File.Exists(path))
-        {
-            // File.Move fails when the target exists, so the old file goes first.
-            File.Delete(path);
-        }
-        File.Move(temp, path);
+        // Overwriting in the move keeps the old file in place until the new one takes its name.
+        File.Move(temp, path, true);
     }
 }
