@@ -3,7 +3,6 @@ namespace ZenriRio.Core.Updates.Apply;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using FormatText = LineText;
 
 /// <summary>
 /// A relative path together with its expected size and lower-case hex SHA-256.
@@ -115,7 +114,7 @@ public sealed class ReleaseFileList
         builder.Append("version ").Append(Version).Append('\n');
         foreach (var file in Files)
         {
-            builder.Append(FormatText.FileLine(file)).Append('\n');
+            builder.Append(LineText.FileLine(file)).Append('\n');
         }
         return builder.ToString();
     }
@@ -123,7 +122,7 @@ public sealed class ReleaseFileList
     public static bool TryParse(string text, out ReleaseFileList list, out string error)
     {
         list = null;
-        if (!FormatText.TryRead(text, Magic, out var lines, out error))
+        if (!LineText.TryRead(text, Magic, out var lines, out error))
         {
             return false;
         }
@@ -140,7 +139,7 @@ public sealed class ReleaseFileList
                 continue;
             }
             // The key is the hash and the value is "size path", for example "120 bin/a.dll".
-            if (!FormatText.TryReadFileLine(pair.Key, pair.Value, out var file))
+            if (!LineText.TryReadFileLine(pair.Key, pair.Value, out var file))
             {
                 error = "bad file line: " + pair.Key + " " + pair.Value;
                 return false;
@@ -215,7 +214,7 @@ public sealed class UpdatePackInfo
     public static bool TryParse(string text, out UpdatePackInfo info, out string error)
     {
         info = null;
-        if (!FormatText.TryRead(text, Magic, out var lines, out error))
+        if (!LineText.TryRead(text, Magic, out var lines, out error))
         {
             return false;
         }
@@ -382,7 +381,7 @@ public sealed class UpdateJob
     public static bool TryParse(string text, out UpdateJob job, out string error)
     {
         job = null;
-        if (!FormatText.TryRead(text, Magic, out var lines, out error))
+        if (!LineText.TryRead(text, Magic, out var lines, out error))
         {
             return false;
         }
@@ -417,7 +416,7 @@ public sealed class UpdateJob
                     var split = value.IndexOf(' ');
                     // The hash is split off here, and the rest goes to TryReadFileLine as "size
                     // path".
-                    if (split <= 0 || !FormatText.TryReadFileLine(value.Substring(0, split), value.Substring(split + 1), out var file))
+                    if (split <= 0 || !LineText.TryReadFileLine(value.Substring(0, split), value.Substring(split + 1), out var file))
                     {
                         error = "bad file line: " + value;
                         return false;
@@ -537,7 +536,7 @@ public sealed class UpdateResult
     public static bool TryParse(string text, out UpdateResult result, out string error)
     {
         result = null;
-        if (!FormatText.TryRead(text, Magic, out var lines, out error))
+        if (!LineText.TryRead(text, Magic, out var lines, out error))
         {
             return false;
         }
